@@ -699,8 +699,8 @@ namespace plugins
             if (rpsTipo == "-5") { rpsTipo = "3"; }
             string data = nodeData[0].InnerText;
             string numeroNfse = "";
-			// Uses the shared Funcoes helper, not this class's static method of the same name.
-			numeroNfse = Funcoes.FunGenericas.VerificaNumeroNfseParam(cnpj, nodeNumeroNfse[0].InnerText);
+			// Uses this class's own static method.
+			numeroNfse = VerificaNumeroNfseParam(cnpj, nodeNumeroNfse[0].InnerText);
             // IncentivoFiscal is always reported as 2.
             string incentivoFiscal = "2";
             // A bare date of 10 characters gets "T00:00:00" appended, so Competencia and
@@ -743,7 +743,7 @@ namespace plugins
 		// ========= ConsultarNfse ========================================================================================
 		public void BeltaroConsultarNfse(nfsetipos.BeltaroConsultarNfseEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
         {
-     		resposta = nfsecomum.Rotinas.OperacaoNaoImplementada("BeltaroConsultarNfseRps");
+     		resposta = nfsecomum.Rotinas.OperacaoNaoImplementada("BeltaroConsultarNfse");
         }
 
 		// ========= CancelarNfse =========================================================================================
@@ -787,7 +787,7 @@ namespace plugins
                 int pos = respPrefeitura.IndexOf("<CancelarNfseResposta");
                 respPrefeitura = respPrefeitura.Substring(pos);
 
-                int fim = respPrefeitura.LastIndexOf("</CancelarNfseResposta>") + 24;
+                int fim = respPrefeitura.LastIndexOf("</CancelarNfseResposta>") + 23;
                 respPrefeitura = respPrefeitura.Substring(0, fim);
                 nfsecomum.Log.WriteLine("RESPOSTA TRATADA\r\n" + respPrefeitura);
             }
@@ -1485,7 +1485,7 @@ namespace plugins
 		/// </summary>
 		private string MontaRetCancelamento(string respPrefeitura, nfsetipos.BeltaroCancelarNfseEnvio envio)
 		{
-			string numeroNWf = Funcoes.FunGenericas.retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
+			string numeroNWf = retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
 
 			string cnpjTomador = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
 			string date = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss");
