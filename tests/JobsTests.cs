@@ -74,6 +74,17 @@ namespace Tests
 		}
 
 		[Fact]
+		public void RpsFormatadoPrefixaOPrimeiroRps()
+		{
+			using (new Ambiente("rpsFormatado", "2026"))
+			{
+				string protocolo = Valor(EnviaLote(), "Protocolo");
+				Assert.True(File.Exists("controle/11222333000181.NF202600101"));
+				Assert.Equal("202600101", Valor(ConsultaLote(protocolo), "Numero", 1));
+			}
+		}
+
+		[Fact]
 		public void EnviarLoteRpsSincrono()
 		{
 			string resposta = null;
