@@ -17,7 +17,7 @@ namespace Funcoes
 			config.Load("integrador_nfse.xml");
 			foreach (XmlNode empresa in config.DocumentElement.ChildNodes)
 			{
-				if (empresa.FirstChild != null && empresa.FirstChild.InnerText == cnpj && empresa[chave] != null)
+				if (empresa.FirstChild.InnerText == cnpj && empresa[chave] != null)
 					return empresa[chave].InnerText;
 			}
 			return "";

@@ -179,7 +179,7 @@ namespace ServicoPrefeitura
 			string prestador = Documento(pedido.Element("Prestador").Element("CpfCnpj"));
 			string protocolo = (string)pedido.Element("Protocolo");
 			Lote lote;
-			if (!lotes.TryGetValue(protocolo ?? "", out lote) || lote.Prestador != prestador)
+			if (!lotes.TryGetValue(protocolo, out lote) || lote.Prestador != prestador)
 				return Mensagens("ConsultarLoteRpsResposta", new[] { new[] { "E86", "Protocolo " + protocolo + " não encontrado.", "Informe o protocolo recebido no envio do lote." } });
 			return new XElement("ConsultarLoteRpsResposta", new XElement("ListaNfse", lote.Notas.Select(CompNfse)));
 		}
