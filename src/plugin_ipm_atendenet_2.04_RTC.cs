@@ -1488,7 +1488,7 @@ namespace plugins
 			string numeroNWf = retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
 
 			string cnpjTomador = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-			string date = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss");
+			string date = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 			string numeroNfse = "";
 
 			// The local VerificaNumeroNfseParam reads integrador_nfse.xml on every call.

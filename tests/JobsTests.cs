@@ -156,7 +156,9 @@ namespace Tests
 				EnviaLote();
 				var envio = Ambiente.Le<BeltaroCancelarNfseEnvio>("CancelarNfse.xml");
 				string resposta = null;
+				DateTime antes = DateTime.Now;
 				plugin.BeltaroCancelarNfse(envio, url, null, ref resposta);
+				Assert.InRange(DateTime.ParseExact(Valor(resposta, "DataHora"), "yyyy-MM-ddTHH:mm:ss", null), antes.AddMinutes(-1), DateTime.Now.AddMinutes(1));
 				Assert.Equal("1", Valor(resposta, "Numero"));
 				Assert.NotNull(Valor(resposta, "RetCancelamento"));
 
