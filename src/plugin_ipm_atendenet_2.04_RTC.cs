@@ -2336,10 +2336,10 @@ namespace plugins
 			dest.totCIBS.gIBS.gIBSMunTot = new nfse_ipm_atendenet_204_rtc.tcgIBSMunTot();
 			dest.totCIBS.gIBS.gIBSMunTot.vDifMun = (decimal)tot.gIBS.gIBSMun.vDif;
 			dest.totCIBS.gIBS.gIBSMunTot.vIBSMun = (decimal)tot.gIBS.gIBSMun.vIBSMun;
-			if(tot.gIBS.vIBS != null)
+			if(tot.gCBS != null && tot.gCBS.vCBS != null)
 			{
 				dest.totCIBS.gCBS = new nfse_ipm_atendenet_204_rtc.tcTotCBS();
-				dest.totCIBS.gCBS.vCBS = (decimal)tot.gIBS.vIBS;
+				dest.totCIBS.gCBS.vCBS = (decimal)tot.gCBS.vCBS;
 			}
 			
 			return dest;

@@ -46,6 +46,7 @@ namespace Tests
 				Assert.Null(valores[0]["ValorPis"]);
 				Assert.Equal("6.50", valores[1]["ValorPis"].InnerText);
 				Assert.Null(valores[1]["PisCofins"]);
+				Assert.Equal("9.00", doc.GetElementsByTagName("vCBS", "*")[0].InnerText);
 			}
 		}
 

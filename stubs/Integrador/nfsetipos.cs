@@ -311,6 +311,12 @@ namespace nfsetipos
 	{
 		public decimal? vBCIBSCBS;
 		public tcTotIBS gIBS;
+		public tcTotCBS gCBS;
+	}
+
+	public class tcTotCBS
+	{
+		public decimal? vCBS;
 	}
 
 	public class tcTotIBS
