@@ -538,9 +538,10 @@ namespace plugins
             
             String respPref = "";
             // The key must equal the one written by BeltaroEnviarLoteRps: the first Numero of the
-            // sent XML, including any rpsFormatado prefix. The synchronous send keys its files by
-            // NFS-e number, so its files are not found here.
-            var chave = env.Prestador.CpfCnpj.Item + ".NF" + env.IdentificacaoRps.Numero;
+            // sent XML, including any rpsFormatado prefix and the zeros formataNumeroRpsEnvio puts
+            // after it. The synchronous send keys its files by NFS-e number, so its files are not
+            // found here.
+            var chave = env.Prestador.CpfCnpj.Item + ".NF" + (rpsFormatado.Length >= 1 ? rpsFormatado + env.IdentificacaoRps.Numero.PadLeft(5, '0') : env.IdentificacaoRps.Numero);
             string sPath;
             sPath = "controle" + "\\" + chave;
             // This checks for a directory named after the key. Normally none exists, so the file

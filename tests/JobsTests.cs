@@ -81,6 +81,10 @@ namespace Tests
 				string protocolo = Valor(EnviaLote(), "Protocolo");
 				Assert.True(File.Exists("controle/11222333000181.NF202600101"));
 				Assert.Equal("202600101", Valor(ConsultaLote(protocolo), "Numero", 1));
+
+				string resposta = null;
+				plugin.BeltaroConsultarNfseRps(Ambiente.Le<BeltaroConsultarNfseRpsEnvio>("ConsultarNfseRps.xml"), url, null, ref resposta);
+				Assert.Equal("202600101", Valor(resposta, "Numero", 1));
 			}
 		}
 
