@@ -2090,8 +2090,9 @@ namespace plugins
 		/// Prefixes only the first element named Numero in document order, so in a lot with several
 		/// RPS only the first gets the prefix. The prefix gets (5 - length) zeros appended, one
 		/// more than the loop bound suggests. Example: prefix P and Numero "15" give P + "000" +
-		/// "15". Numbers of five or more digits get no zeros. On any failure, the error is logged
-		/// and the XML is returned unchanged.
+		/// "15". Numbers of five or more digits get no zeros. Every Rps Id attribute gets the same
+		/// prefix, zeros included. On any failure, the error is logged and the XML is returned
+		/// unchanged.
 		/// </summary>
 		private string formataNumeroRpsEnvio(string xml, string anoRps)
 		{
@@ -2105,10 +2106,10 @@ namespace plugins
 				for (int i = 0; i <= (4 - tam); i++)
 					anoRps += "0";
 
-				xml = xml.Replace("Rps Id=\"", "Rps Id=\"" + anoRps);
 				nodeidRps[0].InnerText = anoRps + nodeidRps[0].InnerText;
+				xml = docXML.OuterXml.Replace("Rps Id=\"", "Rps Id=\"" + anoRps);
 
-				return docXML.OuterXml;
+				return xml;
 			}
 			catch (Exception ex)
 			{
