@@ -1268,7 +1268,7 @@ namespace plugins
 			if (orig.Item.GetType() == typeof(nfse_ipm_atendenet_204_rtc.ListaMensagemRetorno))
 			{
 				dest.Item = new nfsetipos.ListaMensagemRetorno();
-				ConverteListaMensagemRetorno((nfse_ipm_atendenet_204_rtc.ListaMensagemRetorno)orig.Item, (nfsetipos.ListaMensagemRetorno)(object)dest.Item);
+				ConverteListaMensagemRetorno((nfse_ipm_atendenet_204_rtc.ListaMensagemRetorno)orig.Item, (nfsetipos.ListaMensagemRetorno)dest.Item);
 			}
 			if (orig.Item.GetType() == typeof(nfse_ipm_atendenet_204_rtc.tcCompNfse))
 			{
@@ -1307,7 +1307,7 @@ namespace plugins
 			if (orig.Item.GetType() == typeof(nfse_ipm_atendenet_204_rtc.ListaMensagemRetorno))
 			{
 				dest.Item = new nfsetipos.ListaMensagemRetorno();
-				ConverteListaMensagemRetorno((nfse_ipm_atendenet_204_rtc.ListaMensagemRetorno)orig.Item, (nfsetipos.ListaMensagemRetorno)(object)dest.Item);
+				ConverteListaMensagemRetorno((nfse_ipm_atendenet_204_rtc.ListaMensagemRetorno)orig.Item, (nfsetipos.ListaMensagemRetorno)dest.Item);
 			}
 			if (orig.Item.GetType() == typeof(nfse_ipm_atendenet_204_rtc.ConsultarNfseFaixaRespostaListaNfse))
 			{
@@ -1320,7 +1320,7 @@ namespace plugins
 				dest_listaNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
 				nfse_ipm_atendenet_204_rtc.tcNfse orig_tcNfse = orig_listaNfse.CompNfse[0].CompNfse1.Nfse;
 				nfsetipos.tcInfNfse dest_InfNfse = dest_listaNfse[0].Nfse.InfNfse;
-				((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)(object)dest.Item).CompNfse = dest_listaNfse;
+				((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = dest_listaNfse;
 			}
 			return dest;
 
