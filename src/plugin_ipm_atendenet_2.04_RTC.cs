@@ -979,7 +979,6 @@ namespace plugins
 				destDeclaracao.Prestador.CpfCnpj.Item = origDeclaracao.Prestador.CpfCnpj.Item;
 				destDeclaracao.Prestador.InscricaoMunicipal = origDeclaracao.Prestador.InscricaoMunicipal;
 				destDeclaracao.TomadorServico = new nfse_ipm_atendenet_204_rtc.tcDadosTomador();
-				nfse_ipm_atendenet_204_rtc.tcInfDeclaracaoPrestacaoServico dest_Declaracao = destDeclaracao;
 				nfsetipos.tcDadosTomador origTomador = origDeclaracao.Tomador;
 
 
@@ -988,13 +987,13 @@ namespace plugins
 					destDeclaracao.TomadorServico.IdentificacaoTomador = new nfse_ipm_atendenet_204_rtc.tcIdentificacaoPessoaEmpresa();
 					if (origTomador.IdentificacaoTomador.CpfCnpj != null)
 					{
-						dest_Declaracao.TomadorServico.IdentificacaoTomador.CpfCnpj = new nfse_ipm_atendenet_204_rtc.tcCpfCnpj();
-						dest_Declaracao.TomadorServico.IdentificacaoTomador.CpfCnpj.ItemElementName = origTomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_ipm_atendenet_204_rtc.ItemChoiceType.Cnpj : nfse_ipm_atendenet_204_rtc.ItemChoiceType.Cpf;
-						dest_Declaracao.TomadorServico.IdentificacaoTomador.CpfCnpj.Item = origTomador.IdentificacaoTomador.CpfCnpj.Item;
+						destDeclaracao.TomadorServico.IdentificacaoTomador.CpfCnpj = new nfse_ipm_atendenet_204_rtc.tcCpfCnpj();
+						destDeclaracao.TomadorServico.IdentificacaoTomador.CpfCnpj.ItemElementName = origTomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_ipm_atendenet_204_rtc.ItemChoiceType.Cnpj : nfse_ipm_atendenet_204_rtc.ItemChoiceType.Cpf;
+						destDeclaracao.TomadorServico.IdentificacaoTomador.CpfCnpj.Item = origTomador.IdentificacaoTomador.CpfCnpj.Item;
 					}
-					dest_Declaracao.TomadorServico.IdentificacaoTomador.InscricaoMunicipal = origTomador.IdentificacaoTomador.InscricaoMunicipal;
+					destDeclaracao.TomadorServico.IdentificacaoTomador.InscricaoMunicipal = origTomador.IdentificacaoTomador.InscricaoMunicipal;
 				}
-				dest_Declaracao.TomadorServico.RazaoSocial = origTomador.RazaoSocial;
+				destDeclaracao.TomadorServico.RazaoSocial = origTomador.RazaoSocial;
 
 
                 // ExigibilidadeISS 4 reads ComplementoServicos at this RPS's index, so there must
@@ -1030,7 +1029,7 @@ namespace plugins
 						tcEndereco.Uf = SelecionaUF(origTomador.Endereco.Uf);
 						tcEndereco.Cep = origTomador.Endereco.Cep;
 						tcEndereco.CodigoMunicipio = origTomador.Endereco.CodigoMunicipio;
-						dest_Declaracao.TomadorServico.Item = tcEndereco;
+						destDeclaracao.TomadorServico.Item = tcEndereco;
 					}
 				}
 				int numItensContato = 0;
@@ -1053,25 +1052,25 @@ namespace plugins
 
 				if (numItensContato != 0)
 				{
-					dest_Declaracao.TomadorServico.Contato = new nfse_ipm_atendenet_204_rtc.tcContato();
-					dest_Declaracao.TomadorServico.Contato.Items = new string[numItensContato];
-					dest_Declaracao.TomadorServico.Contato.ItemsElementName = new nfse_ipm_atendenet_204_rtc.ItemsChoiceType[numItensContato];
+					destDeclaracao.TomadorServico.Contato = new nfse_ipm_atendenet_204_rtc.tcContato();
+					destDeclaracao.TomadorServico.Contato.Items = new string[numItensContato];
+					destDeclaracao.TomadorServico.Contato.ItemsElementName = new nfse_ipm_atendenet_204_rtc.ItemsChoiceType[numItensContato];
 					if (!string.IsNullOrEmpty(origTomador.Contato.Telefone))
 					{
-						dest_Declaracao.TomadorServico.Contato.ItemsElementName[0] = nfse_ipm_atendenet_204_rtc.ItemsChoiceType.Telefone;
-						dest_Declaracao.TomadorServico.Contato.Items[0] = origTomador.Contato.Telefone;
+						destDeclaracao.TomadorServico.Contato.ItemsElementName[0] = nfse_ipm_atendenet_204_rtc.ItemsChoiceType.Telefone;
+						destDeclaracao.TomadorServico.Contato.Items[0] = origTomador.Contato.Telefone;
 					}
 					if (!string.IsNullOrEmpty(origTomador.Contato.Email))
 					{
 						if (numItensContato == 1)
 						{
-							dest_Declaracao.TomadorServico.Contato.ItemsElementName[0] = nfse_ipm_atendenet_204_rtc.ItemsChoiceType.Email;
-							dest_Declaracao.TomadorServico.Contato.Items[0] = origTomador.Contato.Email;
+							destDeclaracao.TomadorServico.Contato.ItemsElementName[0] = nfse_ipm_atendenet_204_rtc.ItemsChoiceType.Email;
+							destDeclaracao.TomadorServico.Contato.Items[0] = origTomador.Contato.Email;
 						}
 						else
 						{
-							dest_Declaracao.TomadorServico.Contato.ItemsElementName[1] = nfse_ipm_atendenet_204_rtc.ItemsChoiceType.Email;
-							dest_Declaracao.TomadorServico.Contato.Items[1] = origTomador.Contato.Email;
+							destDeclaracao.TomadorServico.Contato.ItemsElementName[1] = nfse_ipm_atendenet_204_rtc.ItemsChoiceType.Email;
+							destDeclaracao.TomadorServico.Contato.Items[1] = origTomador.Contato.Email;
 						}
 					}
 				}
