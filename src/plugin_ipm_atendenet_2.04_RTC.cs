@@ -380,10 +380,10 @@ namespace plugins
 
 			if (Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, "envioSincrono").Trim().ToLower().Equals("sim"))
 			{
-                XmlNodeList listaComp = null;
-                XmlNodeList listaComp2 = null;
-                XmlNodeList listaComp3 = null;
-                XmlNodeList listaComp4 = null;
+                XmlNodeList nodeDataEmissao = null;
+                XmlNodeList nodeNumero = null;
+                XmlNodeList nodeSerie = null;
+                XmlNodeList nodeCodigoVerificacao = null;
                 string respPref = "";
                 string sPath;
 
@@ -408,10 +408,10 @@ namespace plugins
 
                 	XmlDocument documentoXMLpref = new XmlDocument();
                 	documentoXMLpref.LoadXml(respPref);
-					listaComp = documentoXMLpref.GetElementsByTagName("DataEmissao", "*");
-					listaComp2 = documentoXMLpref.GetElementsByTagName("Numero", "*");
-					listaComp3 = documentoXMLpref.GetElementsByTagName("Serie", "*");
-					listaComp4 = documentoXMLpref.GetElementsByTagName("CodigoVerificacao", "*");
+					nodeDataEmissao = documentoXMLpref.GetElementsByTagName("DataEmissao", "*");
+					nodeNumero = documentoXMLpref.GetElementsByTagName("Numero", "*");
+					nodeSerie = documentoXMLpref.GetElementsByTagName("Serie", "*");
+					nodeCodigoVerificacao = documentoXMLpref.GetElementsByTagName("CodigoVerificacao", "*");
                 }
                 catch (Exception ex)
                 {
@@ -420,23 +420,23 @@ namespace plugins
 					return;
                 }
 
-                if (listaComp2 != null && listaComp2.Count > 0)
+                if (nodeNumero != null && nodeNumero.Count > 0)
                     {
 						// Keeps the first 19 characters, yyyy-MM-ddTHH:mm:ss, and drops any
 						// fraction or offset. A shorter value throws, and since this is outside
 						// the try the exception propagates.
-						string dataEmissaoFormatada = listaComp[0].InnerText.Substring(0, 19).Trim();
+						string dataEmissaoFormatada = nodeDataEmissao[0].InnerText.Substring(0, 19).Trim();
 						// Situacao 4 is what this plugin returns for a lot with an issued NFS-e.
 						// The message path uses 3 and the exception path uses 1.
 						resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse>" +
-							"<Numero>" + listaComp2[0].InnerText +
+							"<Numero>" + nodeNumero[0].InnerText +
 							"</Numero>" +
-							"<CodigoVerificacao>" + listaComp4[0].InnerText +
+							"<CodigoVerificacao>" + nodeCodigoVerificacao[0].InnerText +
 							"</CodigoVerificacao>" +
 							"<DataEmissao>" + dataEmissaoFormatada +
 							"</DataEmissao>" +
-							"<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + listaComp2[1].InnerText +
-							"</Numero><Serie>" + listaComp3[0].InnerText +
+							"<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + nodeNumero[1].InnerText +
+							"</Numero><Serie>" + nodeSerie[0].InnerText +
 							"</Serie><Tipo>1</Tipo>" +
 	               			"</IdentificacaoRps><DataEmissao>" + dataEmissaoFormatada +
 	               			"</DataEmissao>" +
@@ -1118,11 +1118,11 @@ namespace plugins
 			try
 			{
 				doc.LoadXml(resp);
-				XmlNodeList listaC = doc.GetElementsByTagName("ConsultarLoteRpsResposta", "*");
+				XmlNodeList listaResposta = doc.GetElementsByTagName("ConsultarLoteRpsResposta", "*");
 
-				if (listaC == null && listaC.Count == 0)
+				if (listaResposta == null && listaResposta.Count == 0)
 				{
-					listaC = doc.GetElementsByTagName("MensagemRetorno", "*");
+					listaResposta = doc.GetElementsByTagName("MensagemRetorno", "*");
 				}
 
 
@@ -1135,52 +1135,52 @@ namespace plugins
 				
 
 
-				XmlNodeList listaComp = null;
+				XmlNodeList nodeDataEmissao = null;
 				XmlNodeList listaMsg = null;
-				XmlNodeList listaComp2 = null;
-				XmlNodeList listaComp3 = null;
-				XmlNodeList listaComp4 = null;
-				string notaFiscalIni = "";
-				string notaFiscalFin = "";
+				XmlNodeList nodeNumero = null;
+				XmlNodeList nodeSerie = null;
+				XmlNodeList nodeCodigoVerificacao = null;
+				string numeroRps = "";
+				string serieRps = "";
 
 
 				doc.LoadXml(resp);
 
-				listaComp = doc.GetElementsByTagName("DataEmissao", "*");
-				listaComp2 = doc.GetElementsByTagName("Numero", "*");
-				listaComp3 = doc.GetElementsByTagName("Serie", "*");
-				listaComp4 = doc.GetElementsByTagName("CodigoVerificacao", "*");
+				nodeDataEmissao = doc.GetElementsByTagName("DataEmissao", "*");
+				nodeNumero = doc.GetElementsByTagName("Numero", "*");
+				nodeSerie = doc.GetElementsByTagName("Serie", "*");
+				nodeCodigoVerificacao = doc.GetElementsByTagName("CodigoVerificacao", "*");
 
 				resp = "";
 				string situacaoProcessamento = "";
 				XmlNodeList nodeRps = doc.GetElementsByTagName("IdentificacaoRps", "*");
 				// RPS Numero and Serie in the built response are always "0" and ".".
-				if (notaFiscalIni == "")
+				if (numeroRps == "")
 				{
-					notaFiscalIni = "0";
+					numeroRps = "0";
 				}
 
-				if (notaFiscalFin == "")
+				if (serieRps == "")
 				{
-					notaFiscalFin = ".";
+					serieRps = ".";
 				}
 
-				if (listaComp2 != null && listaComp2.Count > 0)
+				if (nodeNumero != null && nodeNumero.Count > 0)
 				{
 					// DataEmissao is written empty when the reply has none.
-					string dataEmissao = listaComp != null && listaComp.Count > 0 ? listaComp[0].InnerText : "";
+					string dataEmissao = nodeDataEmissao != null && nodeDataEmissao.Count > 0 ? nodeDataEmissao[0].InnerText : "";
 
 					respFinal = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse>" +
-						"<Numero>" + listaComp2[0].InnerText +
+						"<Numero>" + nodeNumero[0].InnerText +
 						"</Numero>" +
-						"<CodigoVerificacao>" + listaComp4[0].InnerText +
+						"<CodigoVerificacao>" + nodeCodigoVerificacao[0].InnerText +
 						"</CodigoVerificacao>" +
 						"<DataEmissao>" +
 						dataEmissao + "</DataEmissao>" +
 						"<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" +
-						notaFiscalIni +
+						numeroRps +
 						"</Numero><Serie>" +
-						notaFiscalFin +
+						serieRps +
 						"</Serie><Tipo>1</Tipo>" +
 						"</IdentificacaoRps><DataEmissao>" +
 						dataEmissao + "</DataEmissao>" +
@@ -1196,9 +1196,9 @@ namespace plugins
 
 				else
 				{
-					XmlNodeList listaNomesMsg;
 					XmlNodeList listaCodigos;
-					if (listaComp2 == null || listaComp2.Count == 0)
+					XmlNodeList listaMensagens;
+					if (nodeNumero == null || nodeNumero.Count == 0)
 					{
 						listaMsg = doc.GetElementsByTagName("MensagemRetorno", "*");
 						// With no MensagemRetorno, the "empty reply" message is listed, followed
@@ -1208,16 +1208,16 @@ namespace plugins
 							resp = "<MensagemRetorno><Codigo>E999</Codigo><Mensagem>Resposta da Prefeitura retornada vazia</Mensagem><Correcao>Verefique se os campos enviados estão com o número corretos de caracteres a ser enviados!</Correcao></MensagemRetorno>";
 						}
 
-						listaNomesMsg = doc.GetElementsByTagName("Codigo", "*");
-						listaCodigos = doc.GetElementsByTagName("Mensagem", "*");
+						listaCodigos = doc.GetElementsByTagName("Codigo", "*");
+						listaMensagens = doc.GetElementsByTagName("Mensagem", "*");
 						XmlNodeList listaCorrecaoMsg = doc.GetElementsByTagName("Correcao", "*");
 						// Codigo and Mensagem are paired by index across the whole document.
 						// Correcao is not copied.
-						for (int i = 0; i < listaNomesMsg.Count; i++)
+						for (int i = 0; i < listaCodigos.Count; i++)
 						{
 							resp = resp +
-								"<MensagemRetorno><Codigo>" + listaNomesMsg[i].InnerText +
-								"</Codigo><Mensagem>" + listaCodigos[i].InnerText +
+								"<MensagemRetorno><Codigo>" + listaCodigos[i].InnerText +
+								"</Codigo><Mensagem>" + listaMensagens[i].InnerText +
 								"</Mensagem></MensagemRetorno>";
 							situacaoProcessamento = "3";
 							nfsecomum.Log.WriteLine("RESP " + resp);
