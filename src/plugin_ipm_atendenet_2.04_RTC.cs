@@ -1385,7 +1385,7 @@ namespace plugins
 			}
 		}
 
-		private string Transmite(string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, string operacao, string CNPJPrestador, string SenhaCNPJ, string xml, string cnpj)
+		private string Transmite(string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, string operacao, string usuario, string senha, string xml, string cnpj)
 		{
 			// This assignment is process-wide. Every HttpWebRequest created afterwards in the same
 			// process negotiates TLS 1.2 only.
@@ -1398,11 +1398,10 @@ namespace plugins
             }
 			httpRequest.Method = "POST";
 			httpRequest.ContentType = "text/xml;charset=UTF-8";
-			// The parameters named CNPJPrestador and SenhaCNPJ carry the user and password for
-			// HTTP Basic auth. Encoding.Default is the machine's ANSI code page, so non-ASCII
-			// characters in the credentials encode according to the system locale.
+			// The user and password go in HTTP Basic auth. Encoding.Default is the machine's ANSI code
+			// page, so non-ASCII characters in the credentials encode according to the system locale.
 			string userPass = System.Convert.ToBase64String(
-				Encoding.Default.GetBytes(CNPJPrestador + ":" + SenhaCNPJ));
+				Encoding.Default.GetBytes(usuario + ":" + senha));
 			httpRequest.Headers.Add("Authorization", "Basic " + userPass);
 			// Envelopa no padrao SOAP
 
@@ -1435,9 +1434,9 @@ namespace plugins
 
 			if (convTimeout > 100)
 			{
-                var tacp = httpRequest.Timeout;
+                var timeoutAnterior = httpRequest.Timeout;
 				httpRequest.Timeout = convTimeout * 1000;
-				nfsecomum.Log.WriteLine("Timeout alterado de " + tacp + " para: " + httpRequest.Timeout);
+				nfsecomum.Log.WriteLine("Timeout alterado de " + timeoutAnterior + " para: " + httpRequest.Timeout);
 			}
 
 			// converte o xml para uma forma de ContentLength
