@@ -46,13 +46,13 @@ namespace plugins
             byte[] buffer = new byte[2048];
             using (var stream = new FileStream(assembly.Location, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                stream.Read(buffer, 0, 2048);
+                stream.Read(buffer, 0, buffer.Length);
             }
 
-            int i = BitConverter.ToInt32(buffer, 60);
-            // If i is above 2036, this reads past the 2048-byte buffer and ToInt32 throws
-            // ArgumentException.
-            int secondsSince1970 = BitConverter.ToInt32(buffer, i + 8);
+            int peHeaderOffset = BitConverter.ToInt32(buffer, 60);
+            // If peHeaderOffset is above 2036, this reads past the 2048-byte buffer and ToInt32
+            // throws ArgumentException.
+            int secondsSince1970 = BitConverter.ToInt32(buffer, peHeaderOffset + 8);
 
             DateTime published = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // Converted to local time, so the version string shows the build time in this
@@ -1484,19 +1484,19 @@ namespace plugins
 		/// </summary>
 		private string MontaRetCancelamento(string respPrefeitura, nfsetipos.BeltaroCancelarNfseEnvio envio)
 		{
-			string numeroNWf = retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
+			string numeroNfsePedido = retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
 
-			string cnpjTomador = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
+			string cnpjPrestador = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
 			string date = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 			string numeroNfse = "";
 
 			// The local VerificaNumeroNfseParam reads integrador_nfse.xml on every call.
-			numeroNfse = VerificaNumeroNfseParam(cnpjTomador, numeroNWf);
+			numeroNfse = VerificaNumeroNfseParam(cnpjPrestador, numeroNfsePedido);
 
 			string retorno = 
 				"<RetCancelamento><NfseCancelamento versao=\"2.04\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" +
 			numeroNfse + "</Numero><CpfCnpj><Cnpj>" +
-				cnpjTomador +
+				cnpjPrestador +
 				"</Cnpj></CpfCnpj><InscricaoMunicipal>" +
 				envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal +
 				"</InscricaoMunicipal><CodigoMunicipio>" +
@@ -2122,9 +2122,9 @@ namespace plugins
 			docXML.LoadXml(resp);
 			XmlNodeList nodeidRps = docXML.GetElementsByTagName("IdentificacaoRps", "*");
 			var numeroRps = nodeidRps[0].ChildNodes[0].InnerText;
-			char numeroRps2 = numeroRps[4];
+			char caractereAposPrefixo = numeroRps[4];
 
-			if (numeroRps2 == '0')
+			if (caractereAposPrefixo == '0')
 			{
 				numeroRps = nodeidRps[0].ChildNodes[0].InnerText.Remove(0, 5);
 				nodeidRps[0].ChildNodes[0].InnerText = numeroRps;
@@ -2166,9 +2166,9 @@ namespace plugins
 			decimal valorCalculado = iss * qtdServ;
 
 			// Math.Round's default rounds midpoints to even, so 12.345 becomes 12.34, not 12.35.
-			decimal meValor = Math.Round(valorCalculado, 2);
+			decimal valorArredondado = Math.Round(valorCalculado, 2);
 
-			return meValor;
+			return valorArredondado;
 		}
 		
 		/// <summary>
@@ -2280,16 +2280,16 @@ namespace plugins
 				if (gIBSCBS.gIBSUF !=null)
 				{
 					dest.valores.uf = new nfse_ipm_atendenet_204_rtc.tcValoresUf();
-					nfsetipos.tcGIBSUFServico orIBSUF = gIBSCBS.gIBSUF;
-					aliqEfet = orIBSUF.pIBSUF;
-					if (orIBSUF.gRed != null && orIBSUF.gRed.pAliqEfet != null)
+					nfsetipos.tcGIBSUFServico origUF = gIBSCBS.gIBSUF;
+					aliqEfet = origUF.pIBSUF;
+					if (origUF.gRed != null && origUF.gRed.pAliqEfet != null)
 					{
-						aliqEfet = orIBSUF.gRed.pAliqEfet;
+						aliqEfet = origUF.gRed.pAliqEfet;
 						dest.valores.uf.pRedAliqUF = (decimal)aliqEfet;
 					}
 					dest.valores.uf.pAliqEfetUF = (decimal)aliqEfet;
-					if (orIBSUF.pIBSUF != null)
-						dest.valores.uf.pIBSUF = (decimal)orIBSUF.pIBSUF;
+					if (origUF.pIBSUF != null)
+						dest.valores.uf.pIBSUF = (decimal)origUF.pIBSUF;
 				}
 
 				if (gIBSCBS.gIBSMun != null )
