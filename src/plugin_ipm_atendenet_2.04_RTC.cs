@@ -858,7 +858,6 @@ namespace plugins
 				nfse_ipm_atendenet_204_rtc.tcDadosServico destServico = destDeclaracao.Servico;
 				nfsetipos.tcDadosServico origServico = origDeclaracao.Servico;
 
-				dest.LoteRps.ListaRps[i].IBSCBS = new nfse_ipm_atendenet_204_rtc.tcIBSCBS_DPS();
 				dest.LoteRps.ListaRps[i].IBSCBS = MontaIBSCBS_DPS(origDeclaracao);
 
 				destRps.Id = origRps.Id;
@@ -968,7 +967,6 @@ namespace plugins
 					destServico.MunicipioIncidencia = origServico.CodigoMunicipio;
 				}
 
-				destServico.IBSCBS = new nfse_ipm_atendenet_204_rtc.tcIBSCBS();
 				destServico.IBSCBS = MontaIBSCBS(orig, origDeclaracao);
 
 				destServico.NumeroProcesso = origServico.NumeroProcesso;
@@ -1014,8 +1012,6 @@ namespace plugins
 						
 						if(origServico.CodigoPais != null)
 							destServico.CodigoPais = origServico.CodigoPais;
-
-						new nfse_ipm_atendenet_204_rtc.tcEndExt();
 					}
 					else
 					{
@@ -2195,7 +2191,6 @@ namespace plugins
 		{
 			nfse_ipm_atendenet_204_rtc.tcIBSCBS_DPS dest = new nfse_ipm_atendenet_204_rtc.tcIBSCBS_DPS();
 
-			dest.finNFSe = nfse_ipm_atendenet_204_rtc.tsFinNFSe.Item0;
 			dest.finNFSe = nfse_ipm_atendenet_204_rtc.tsFinNFSe.Item0;
             // A source indFinal of "0" becomes 1, and any other number becomes 2. A non-numeric
             // value throws FormatException, and one outside -128..127 throws OverflowException.
