@@ -700,7 +700,6 @@ namespace plugins
             if (rpsTipo == "-5") { rpsTipo = "3"; }
             string data = nodeData[0].InnerText;
             string numeroNfse = "";
-			// Uses this class's own static method.
 			numeroNfse = VerificaNumeroNfseParam(cnpj, nodeNumeroNfse[0].InnerText);
             // IncentivoFiscal is always reported as 2.
             string incentivoFiscal = "2";
